@@ -1,0 +1,6 @@
+namespace Tempo.Services;
+
+public static class Store
+{
+    public static IStoreService Service { get; } = new WebStoreService();
+}
