@@ -742,7 +742,74 @@ public partial class MainPage : ContentPage, IHost
                 StrokeShape = new RoundRectangle { CornerRadius = 10 },
                 BackgroundColor = Colors.Transparent,
             };
-            _bar = new Box​ViewPlaceholder().Create();
+            _bar = new BoxView
+            {
+                WidthRequest = 3, HeightRequest = 18, CornerRadius = 2, Color = Colors.Transparent,
+                HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.Center,
+            };
+            _glyph = Ui.Glyph(glyph, 16, Theme.TextDim);
+            _glyph.WidthRequest = 24;
+            _text = new Label
+            {
+                Text = text, FontSize = 14.5, TextColor = Theme.TextDim,
+                VerticalTextAlignment = TextAlignment.Center, LineBreakMode = LineBreakMode.TailTruncation,
+            };
+            // The row only shows; the button laid over it takes the clicks and the focus.
+            _row = new HorizontalStackLayout
+            {
+                Spacing = 12, Padding = new Thickness(14, 0), InputTransparent = true,
+                VerticalOptions = LayoutOptions.Center,
+            };
+            _row.Add(_glyph);
+            _row.Add(_text);
+            _hit = new Button
+            {
+                AutomationId = id, BackgroundColor = Colors.Transparent, BorderWidth = 0,
+                CornerRadius = 10, Padding = 0,
+            };
+            Ui.Describe(_hit, text);
+            _hit.Clicked += (_, _) => click();
+            View = new Grid { HeightRequest = 44 };
+            View.Add(_bg);
+            View.Add(_bar);
+            View.Add(_row);
+            View.Add(_hit);
         }
+
+        public void SetText(string text)
+        {
+            _text.Text = text;
+            Ui.Describe(_hit, text);
+        }
+
+        // The accent comes from the resources, so an accent change recolours the selected item.
+        public void SetSelected(bool on)
+        {
+            _selected = on;
+            if (on)
+            {
+                _bar.SetDynamicResource(BoxView.ColorProperty, "AccentColor");
+                _bg.SetDynamicResource(VisualElement.BackgroundColorProperty, "AccentSoftColor");
+                _glyph.SetDynamicResource(Label.TextColorProperty, "AccentColor");
+            }
+            else
+            {
+                _bar.Color = Colors.Transparent;
+                _bg.BackgroundColor = Colors.Transparent;
+                _glyph.TextColor = Theme.TextDim;
+            }
+            _text.TextColor = on ? Theme.Text : Theme.TextDim;
+            _text.FontAttributes = on ? FontAttributes.Bold : FontAttributes.None;
+        }
+
+        // Narrow: the glyph alone, centred in the slim rail.
+        public void SetWide(bool wide)
+        {
+            _text.IsVisible = wide;
+            _row.Padding = wide ? new Thickness(14, 0) : new Thickness(0);
+            _row.HorizontalOptions = wide ? LayoutOptions.Fill : LayoutOptions.Center;
+        }
+
+        public void Focus() => _hit.Focus();
     }
 }

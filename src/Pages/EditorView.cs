@@ -204,11 +204,11 @@ public sealed class EditorView : ContentView
 
     public void Open(Workout w, bool isNew)
     {
-        // The editor always works on a sanitized clone; a non-built-in workout gets a fresh id, so
-        // the id the save carries comes from this copy.
-        _w = WorkoutLibrary.Sanitize(w.Clone(keepId: false));
-        // A new workout based on a built-in one keeps its id instead.
-        if (isNew && w.IsBuiltIn) _w = WorkoutLibrary.Sanitize(w.Clone(keepId: true));
+        // The editor always works on a sanitized clone that keeps the id it was given, so saving
+        // an edited workout replaces it; the id the save carries comes from this copy.
+        _w = WorkoutLibrary.Sanitize(w.Clone(newId: false));
+        // A new workout based on a built-in one gets a fresh id instead.
+        if (isNew && w.IsBuiltIn) _w = WorkoutLibrary.Sanitize(w.Clone(newId: true));
         _isNew = isNew;
 
         // An empty block list gets one block so Repeats always has a block to read and write; its
@@ -497,7 +497,7 @@ public sealed class EditorView : ContentView
             row.Add(v);
         }
         FlexLayout.SetGrow(name, 1);
-        FlexLayout.SetBasis(name, new FlexBasis(170, isAuto: false));
+        FlexLayout.SetBasis(name, new FlexBasis(170, isRelative: false));
 
         var box = new Border
         {
@@ -578,7 +578,7 @@ public sealed class EditorView : ContentView
 
     private Workout Collect()
     {
-        var w = _w.Clone(keepId: false);
+        var w = _w.Clone(newId: false);
         w.Name = (_name.Text ?? "").Trim();
         if (w.Kind == WorkoutKind.Custom)
         {
@@ -632,7 +632,7 @@ public sealed class EditorView : ContentView
                 StartUnsaved = () =>
                 {
                     Close();
-                    Session.Load(w, "", isBuiltIn: false, markUntrusted: true);
+                    Session.Load(w, "", start: true);
                     _host.Navigate(Section.Timer);
                 },
             });
@@ -649,7 +649,7 @@ public sealed class EditorView : ContentView
         {
             // only a change to the current plan means replaying it from the start
             if (Session.Key == w.Id) Session.Rebuild();
-            _host.Toast(L.T(result == SaveResult.Created ? "WORKOUT_SAVED" : "WORKOUT_UPDATED"));
+            _host.Toast(L.T(result == SaveResult.Added ? "WORKOUT_SAVED" : "WORKOUT_UPDATED"));
         }
     }
 

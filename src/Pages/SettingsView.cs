@@ -201,7 +201,7 @@ public sealed class SettingsView : ContentView
             {
                 AutomationId = $"St_Accent_{i}", WidthRequest = 40, HeightRequest = 40, MinimumWidthRequest = 40,
                 CornerRadius = 20, Padding = 0,
-                BackgroundColor = Theme.Accents[i].Base,
+                BackgroundColor = Theme.Accents[i].Work,
                 BorderColor = selected ? Theme.Text : Colors.Transparent,
                 BorderWidth = selected ? 3 : 0,
                 Text = selected ? "\uE8FB" : "",

@@ -172,11 +172,11 @@ public sealed class WorkoutsView : ContentView
         // whole group flows to a second row on a narrow window.
         var start = Ui.Primary($"Wk_Start_{i}", L.T("START"), "\uE768");
         SemanticProperties.SetDescription(start, L.F("START_FMT", w.Name));
-        start.Clicked += (_, _) => { Session.LoadOwn(w, manual: true); _host.Navigate(Section.Timer); };
+        start.Clicked += (_, _) => { Session.LoadOwn(w, start: true); _host.Navigate(Section.Timer); };
         var edit = Ui.Icon($"Wk_Edit_{i}", "\uE70F", L.F("EDIT_FMT", w.Name));
-        // The editor gets a copy with a new id, so the list's own object is not changed while
-        // editing.
-        edit.Clicked += (_, _) => _host.OpenEditor(w.Clone(keepId: false));
+        // The editor gets a copy with the same id, so the list's own object is not changed while
+        // editing and saving replaces it.
+        edit.Clicked += (_, _) => _host.OpenEditor(w.Clone(newId: false), false);
         // Pinning is PRO: the pin shows but is locked on Free, with the usual dim treatment.
         var fav = Ui.Icon($"Wk_Fav_{i}", pro && w.Favorite ? "\uE735" : "\uE734",
             L.T(pro && w.Favorite ? "UNPIN_FAVORITE" : "PIN_FAVORITE"));
@@ -218,7 +218,7 @@ public sealed class WorkoutsView : ContentView
         }
 
         stats.Add(actions);
-        return Ui.Card(CardBody(top, stats), 18, padding: 16);
+        return Ui.Card(CardBody(top, stats), radius: 18, padding: 16);
     }
 
     private View TemplateCard(string key)
@@ -255,21 +255,21 @@ public sealed class WorkoutsView : ContentView
 
         var start = Ui.Primary("Tpl_Start_" + key, L.T("START"), "\uE768");
         SemanticProperties.SetDescription(start, L.F("START_FMT", w.Name));
-        start.Clicked += (_, _) => { Session.LoadTemplate(key, manual: true); _host.Navigate(Section.Timer); };
+        start.Clicked += (_, _) => { Session.LoadTemplate(key, start: true); _host.Navigate(Section.Timer); };
         var custom = Ui.Secondary("Tpl_Custom_" + key, L.T("CUSTOMIZE"), "\uE70F");
         SemanticProperties.SetDescription(custom, L.F("CUSTOMIZE_FMT", w.Name));
         custom.Clicked += (_, _) =>
         {
             // A fresh copy is taken from Templates at click time, so edits never reach the shared
             // template; here the id is kept.
-            var copy = Templates.Get(key).Clone(keepId: true);
+            var copy = Templates.Get(key).Clone(newId: false);
             _host.OpenEditor(copy, true);
         };
         var actions = new HorizontalStackLayout { Spacing = 8, Padding = new Thickness(0, 8, 0, 0) };
         actions.Add(start);
         actions.Add(custom);
         foot.Add(actions);
-        return Ui.Card(CardBody(stats, foot), 18, padding: 16);
+        return Ui.Card(CardBody(stats, foot), radius: 18, padding: 16);
     }
 
     /// <summary>Starts an empty workout and opens it in the editor.</summary>

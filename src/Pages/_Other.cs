@@ -51,9 +51,9 @@ public sealed class MiniView : ContentView
         _startPause.SetDynamicResource(Button.BackgroundColorProperty, "AccentColor");
         // The button only toggles the session; its label follows on the next Update.
         _startPause.Clicked += (_, _) => Session.Toggle();
-        var nextMini = Ui.Icon("Mini_Next", "\uE893", L.T("NEXT_INTERVAL"), 40, 15, subtle: true);
+        var nextMini = Ui.Icon("Mini_Next", "\uE893", L.T("NEXT_INTERVAL"), 40, 15, filled: false);
         nextMini.Clicked += (_, _) => Session.Next();
-        var exitButton = Ui.Icon("Mini_Exit", "\uE73F", L.T("MINI_EXIT"), 40, 15, subtle: true);
+        var exitButton = Ui.Icon("Mini_Exit", "\uE73F", L.T("MINI_EXIT"), 40, 15, filled: false);
         exitButton.Clicked += (_, _) => exit();
 
         var header = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 8 };

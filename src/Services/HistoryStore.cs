@@ -164,7 +164,7 @@ public static class HistoryStore
     }
 
     /// Focus seconds per week over the last x weeks (oldest to newest).
-    public static List<(DateTime weekStart, int seconds)> LastWeeks(int weeks)
+    public static List<(DateTime WeekStart, int Seconds)> LastWeeks(int weeks)
     {
         DateTime start = WeekStart(DateTime.Now);
         var list = new List<(DateTime, int)>();

@@ -37,7 +37,7 @@ public static class Theme
     // Accent themes: work color + rest color.
     // Index 0 is the default — a warm sunrise ramp. OnAccent stays dark:
     // white text fails contrast hard on amber/green.
-    public static readonly (Color Work, Color Rest)[] Accents =
+    public static readonly (Color Work, Color RestTone)[] Accents =
     {
         (Color.FromArgb("#FB7233"), Color.FromArgb("#38BDF8")), // Ember — orange work, cyan rest
         (Color.FromArgb("#A3E635"), Color.FromArgb("#22D3EE")), // Lime — classic gym timer
@@ -61,7 +61,7 @@ public static class Theme
     /// The defaults hold until Apply runs, so colors read before it show the Ember theme.
     /// </summary>
     static Color _accent = Accents[0].Work;
-    static Color _rest = Accents[0].Rest;
+    static Color _rest = Accents[0].RestTone;
     public static Color Accent => _accent;     // work / primary accent — user themeable
     public static Color RestColor => _rest;    // rest phase color — follows the theme too
 
@@ -75,7 +75,7 @@ public static class Theme
         // and without Pro the default is always used.
         int i = AccentIndex;
         _accent = Accents[i].Work;
-        _rest = Accents[i].Rest;
+        _rest = Accents[i].RestTone;
         var res = Application.Current?.Resources;
         // The static fields are updated first, so code reading Accent stays correct even when no
         // application resources exist yet.

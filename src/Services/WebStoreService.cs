@@ -13,10 +13,10 @@ public sealed class WebStoreService : IStoreService
         => Task.FromResult(WebLicense.HasValidKey || Preferences.Default.Get<string>("bp_cert_unlock", "0") == "1");
 
     /// <summary>
-    /// Ok is always false, because ownership is only confirmed after a key is activated; if the
-    /// browser cannot open, the message is the bare shop URL.
+    /// ok is always false, because ownership is only confirmed after a key is activated; if the
+    /// browser cannot open, the detail is the bare shop URL.
     /// </summary>
-    public async Task<(bool Ok, string Message)> PurchaseProAsync()
+    public async Task<(bool ok, string detail)> PurchaseProAsync()
     {
         // The license key is issued after purchase on the web shop; verification happens offline.
         try

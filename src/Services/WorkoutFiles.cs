@@ -46,7 +46,7 @@ public static class WorkoutFiles
         // Workouts are cloned so the caller's objects are not mutated by the stripping below.
         var list = workouts.Select(w =>
         {
-            var c = w.Clone(keepId: false); // device-local state stripped from shared files
+            var c = w.Clone(newId: true); // device-local state stripped from shared files
             c.Favorite = false;
             c.LastUsed = null; // personal history never leaves the device
             // A cleared Template keeps an import from being treated as the built-in preset with

@@ -176,7 +176,7 @@ if (!ProManager.IsPro && Items.Count + added.Count >= FreeLimit) break;
 try
 {
 // The clone keeps the sanitized id, so the clash check below sees the id the file gave.
-var copy = Sanitize(w).Clone(keepId: true);
+var copy = Sanitize(w).Clone(newId: false);
 if (Items.Any(x => x.Id == copy.Id) || added.Any(x => x.Id == copy.Id))
 copy.Id = System.Guid.NewGuid().ToString("N");
 copy.Favorite = false;   // not carried in
@@ -195,9 +195,9 @@ Persist();
 return added.Count;
 }
 
-// The library as it should be written out.
+// The library as it should be written out, ids and dates kept.
 static List<Workout> Snapshot()
-    => Items.Select(w => w.Clone(keepId: false)).ToList();
+    => Items.Select(w => w.Clone(newId: false)).ToList();
 
 static void Persist()
 {
