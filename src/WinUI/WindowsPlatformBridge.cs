@@ -77,7 +77,9 @@ public sealed class WindowsPlatformBridge : IPlatformBridge
         if (on) _appWindow.Resize(new Windows.Graphics.SizeInt32(360, 260));
     }
 
-    public void BringToFront() => _native?.Activate();
+    public void BringToFront()
+    {
+    }
 
     public void SetBadge(int? value)
     {

@@ -10,14 +10,9 @@ public interface IAudioPlayer : IDisposable
     void Play();
 }
 
-public interface IAudioManager
+public sealed class AudioManager
 {
-    IAudioPlayer CreatePlayer(Stream audioStream);
-}
-
-public sealed class AudioManager : IAudioManager
-{
-    public static IAudioManager Current { get; } = new AudioManager();
+    public static AudioManager Current { get; } = new();
 
     public IAudioPlayer CreatePlayer(Stream audioStream)
     {

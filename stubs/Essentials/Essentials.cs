@@ -136,12 +136,13 @@ public static class Essentials
 
     sealed class App : IAppInfo
     {
-        static readonly AssemblyName Entry = (Assembly.GetEntryAssembly() ?? typeof(App).Assembly).GetName();
+        // The app's own assembly, as the Windows head's executable would be.
+        static AssemblyName Assembly => (Microsoft.Maui.Controls.Application.Current?.GetType().Assembly ?? typeof(App).Assembly).GetName();
 
-        public string PackageName => "Tempo";
+        public string PackageName => Assembly.Name ?? "";
         public string Name => "Tempo: Interval Timer";
         public string VersionString => Version.ToString(3);
-        public Version Version => Entry.Version ?? new Version(1, 0, 0);
+        public Version Version => Assembly.Version ?? new Version(1, 0, 0);
         public string BuildString => Version.Revision.ToString(CultureInfo.InvariantCulture);
         public void ShowSettingsUI() { }
         public AppTheme RequestedTheme => AppTheme.Dark;

@@ -18,8 +18,6 @@ namespace Microsoft.UI.Xaml
     {
         public UIElement? Content { get; set; } = new UIElement();
         public AppWindow AppWindow { get; } = new AppWindow();
-        public bool IsActive { get; private set; }
-        public void Activate() => IsActive = true;
     }
 }
 

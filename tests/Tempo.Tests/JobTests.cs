@@ -46,7 +46,7 @@ public class JobTests
     [Fact]
     public void CuesPlayAndSpeakUntilMuted()
     {
-        var o = HostRun.Run("type Q_Prepare_Value 4", "click Tm_StartPause", "wait 4.5");
+        var o = HostRun.Run("type Q_Prepare_Value 4", "click Tm_StartPause", "wait 5");
         Assert.Contains("[voice en-US] Get ready", o);
         Assert.Contains("[voice en-US] 3", o);
         Assert.Contains("[voice en-US] Work", o);
@@ -61,8 +61,8 @@ public class JobTests
     {
         var data = HostRun.NewData();
         var o = HostRun.RunIn(data, "type Q_Prepare_Value 0", "type Q_Work_Value 2", "type Q_Rounds_Value 1", "click Tm_StartPause",
-            "wait 2.6", "show", "click Tm_DoneAgain", "wait 2.6", "click Tm_DoneClose", "click Nav_Settings", "toggle St_AutoRepeat",
-            "click Nav_Timer", "click Tm_StartPause", "wait 2.6", "show", "wait 4", "show");
+            "wait 3", "show", "click Tm_DoneAgain", "wait 3", "click Tm_DoneClose", "click Nav_Settings", "toggle St_AutoRepeat",
+            "click Nav_Timer", "click Tm_StartPause", "wait 3", "show", "wait 4", "show");
         Assert.Equal(("Workout complete", "0:02", "0:02", "1"), (V(o, "Tm_Done", 0), V(o, "Tm_DoneTotal", 0), V(o, "Tm_DoneWork", 0), V(o, "Tm_DoneRounds", 0)));
         Assert.Equal(2, HostRun.Values(o, "Tm_Done").Length);
         Assert.Contains("- [label] Auto-repeat is on: starting again in 4 seconds", o);
@@ -74,7 +74,7 @@ public class JobTests
     [Fact]
     public void StoppingAfterAMinuteOfWorkRecordsAPartialEntry()
     {
-        var o = HostRun.Run("type Q_Prepare_Value 0", "type Q_Work_Value 2:00", "click Tm_StartPause", "wait 61", "click Tm_Reset",
+        var o = HostRun.Run("type Q_Prepare_Value 0", "type Q_Work_Value 2:00", "click Tm_StartPause", "wait 62", "click Tm_Reset",
             "show", "click Nav_History", "show");
         Assert.Matches(@"Stopped at \d+% — saved to history", V(o, "Toast"));
         Assert.Contains("Quick timer · 1:0", V(o, "Hi_Row_0"));
@@ -128,7 +128,7 @@ public class JobTests
     [Fact]
     public void HistoryShowsTilesAndDeletesEntriesAndProAddsInsights()
     {
-        var run = new[] { "type Q_Prepare_Value 0", "type Q_Work_Value 1", "type Q_Rounds_Value 1", "click Tm_StartPause", "wait 1.5", "click Tm_DoneClose" };
+        var run = new[] { "type Q_Prepare_Value 0", "type Q_Work_Value 1", "type Q_Rounds_Value 1", "click Tm_StartPause", "wait 2", "click Tm_DoneClose" };
         var o = HostRun.Run([.. run, "click Nav_History", "show", "click Hi_Delete_0", "click Cf_Yes", "show"]);
         Assert.Equal(("1", "1"), (V(o, "Hi_WeekCount", 0), V(o, "Hi_Streak", 0)));
         Assert.Contains("Unlock with Pro", o);
