@@ -57,6 +57,15 @@ public class JobTests
     }
 
     [Fact]
+    public void CuesFollowTheirSettings()
+    {
+        var o = HostRun.Run("click Nav_Settings", "toggle St_Beeps", "toggle St_Voice", "click Nav_Timer", "type Q_Prepare_Value 4",
+            "click Tm_StartPause", "wait 5");
+        Assert.DoesNotContain("[sound]", o);
+        Assert.DoesNotContain("[voice", o);
+    }
+
+    [Fact]
     public void FinishedWorkoutShowsCompletionAddsHistoryAndRepeats()
     {
         var data = HostRun.NewData();

@@ -342,3 +342,31 @@ public class DemoDataTests
         Session.Engine.Reset();
     }
 }
+
+public class WorkoutTextTests
+{
+    public WorkoutTextTests() => Env.Reset();
+
+    [Fact]
+    public void RoundsSetsAndPrepareReadRight()
+    {
+        var simple = new Workout { Rounds = 3, Sets = 2, Work = 30, Rest = 0 };
+        Assert.Equal("3 rounds", WorkoutText.RoundText(new Step(StepKind.Prepare, "", 10, 0, 3, 1, 2), simple));
+        Assert.Equal("Round 2 of 3 · Set 1 of 2", WorkoutText.RoundText(new Step(StepKind.Work, "", 30, 2, 3, 1, 2), simple));
+        var custom = Templates.Get("circuit");
+        Assert.Equal("Interval 1 of 18", WorkoutText.RoundText(Planner.Expand(custom)[1], custom));
+        Assert.Equal(("Squats", "GET READY"), (WorkoutText.PhaseName(new Step(StepKind.Work, "Squats", 1, 1, 1, 1, 1)),
+            WorkoutText.PhaseTitle(new Step(StepKind.Prepare, "", 1, 0, 1, 1, 1))));
+        Assert.Equal("3 rounds · 30 s work · 2 sets", WorkoutText.Summary(simple));
+        Assert.Equal("12 intervals · × 3", WorkoutText.Summary(custom));
+    }
+
+    [Fact]
+    public void TotalFollowsTheLastRestSetting()
+    {
+        var w = new Workout { Prepare = 0, Work = 20, Rest = 10, Rounds = 2 };
+        Assert.Equal(50, WorkoutText.TotalSeconds(w));
+        AppSettings.SkipLastRest = false;
+        Assert.Equal(60, WorkoutText.TotalSeconds(w));
+    }
+}
