@@ -27,6 +27,8 @@ public class JobTests
         o = HostRun.RunIn(data, "show", "click Q_Save", "show");
         Assert.Equal("0:25", V(o, "Q_Work_Value"));
         Assert.Equal("New workout", V(o, "Ed_Title"));
+        o = HostRun.RunIn(data, "click Nav_Workouts", "click Tpl_Start_circuit", "click Tm_Reset", "click Tm_UseQuick", "show");
+        Assert.Equal("Quick timer · 0:50", V(o, "Tm_Workout"));
     }
 
     [Fact]
@@ -106,9 +108,10 @@ public class JobTests
         var data = HostRun.NewData();
         var o = HostRun.RunIn(data, "click Nav_Workouts", "click Wk_New", "type Ed_Name  ", "click Ed_Save", "show",
             "type Ed_Name Legs", "click Ed_AddWork", "type Ed_Item2_Name Squats", "click Ed_Save", "click Wk_Edit_0",
-            "type Ed_Name Legs II", "click Ed_Save", "show");
+            "type Ed_Name Legs II", "click Ed_Save", "show", "click Wk_Start_0", "click Tm_Reset", "click Tm_EditLoaded", "show");
         Assert.Equal("Give the workout a name", V(o, "Ed_Error"));
-        Assert.Equal(("Edit Legs II", "Workout updated", "1 of 3"), (V(o, "Wk_Edit_0"), V(o, "Toast"), V(o, "Wk_Count")));
+        Assert.Equal(("Edit Legs II", "Workout updated", "1 of 3"), (V(o, "Wk_Edit_0", 0), V(o, "Toast", 0), V(o, "Wk_Count", 1)));
+        Assert.Equal(("Edit workout", "Legs II"), (V(o, "Ed_Title"), V(o, "Ed_Name")));
         o = HostRun.RunIn(data, "click Nav_Workouts", "click Tpl_Custom_tabata", "click Ed_Save", "click Tpl_Custom_emom10",
             "click Ed_Save", "click Tpl_Custom_stretch", "click Ed_Save", "show", "click Pro_StartUnsaved", "show");
         Assert.Equal("The free version keeps 3 workouts.", V(o, "Pro_Reason"));
