@@ -13,12 +13,7 @@ public static class DemoData
 
     public static void Apply()
     {
-        _workouts = new[] { "circuit", "hiit4020", "boxing3" }.Select(key =>
-        {
-            var w = Templates.Get(key).Clone(newId: true);
-            w.Name = L.T(Templates.NameKey(key));
-            return w;
-        }).ToList();
+        _workouts = new[] { "circuit", "hiit4020", "boxing3" }.Select(key => Templates.Get(key).Clone(newId: true)).ToList();
         _workouts[0].Favorite = true;
         WorkoutLibrary.UseDemo(_workouts);
 
@@ -29,13 +24,13 @@ public static class DemoData
             // Two rest days a week keep the chart from looking flat.
             if (day % 7 is 2 or 5) continue;
             var w = _workouts[day % _workouts.Count];
-            var total = WorkoutText.TotalSeconds(w);
+            var steps = Planner.Expand(w, AppSettings.SkipLastRest);
             history.Add(new HistoryEntry
             {
                 Start = today.AddDays(-day).AddHours(7 + day % 3 * 5),
                 Name = w.Name,
-                TotalSeconds = total,
-                WorkSeconds = Planner.WorkSeconds(Planner.Expand(w)),
+                TotalSeconds = Planner.TotalSeconds(steps),
+                WorkSeconds = Planner.WorkSeconds(steps),
                 Rounds = w.Rounds,
             });
         }

@@ -109,10 +109,15 @@ public sealed class UiThread : IDispatcher, IDispatcherProvider
     }
 
     /// <summary>The animation ticker, firing on the UI thread as the Windows head's does.</summary>
-    public sealed class Ticker(UiThread ui) : ITicker
+    public sealed class Ticker : ITicker
     {
-        readonly IDispatcherTimer _timer = ui.CreateTimer();
-        bool _hooked;
+        readonly IDispatcherTimer _timer;
+
+        public Ticker(UiThread ui)
+        {
+            _timer = ui.CreateTimer();
+            _timer.Tick += (_, _) => Fire?.Invoke();
+        }
 
         public bool IsRunning => _timer.IsRunning;
         public bool SystemEnabled => true;
@@ -121,7 +126,6 @@ public sealed class UiThread : IDispatcher, IDispatcherProvider
 
         public void Start()
         {
-            if (!_hooked) { _hooked = true; _timer.Tick += (_, _) => Fire?.Invoke(); }
             _timer.Interval = TimeSpan.FromMilliseconds(1000.0 / MaxFps);
             _timer.Start();
         }
