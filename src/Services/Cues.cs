@@ -32,8 +32,10 @@ public static class Cues
 
     public static void Preview(string pack) => SoundService.Play(File(pack, "work"));
 
-    /// <summary>Speaks a phrase in the language the voice can speak.</summary>
-    public static void Say(string key) => SpeechService.Speak(L.TIn(SpeechService.PhraseLanguage, key));
+    /// <summary>A phrase in the language the voice can speak.</summary>
+    static string Phrase(string key) => L.TIn(SpeechService.PhraseLanguage, key);
+
+    public static void Say(string key) => SpeechService.Speak(Phrase(key));
 
     static void Beep(string sound)
     {
@@ -44,7 +46,7 @@ public static class Cues
     {
         Beep(step.Kind == StepKind.Work ? "work" : "rest");
         if (!AppSettings.VoiceOn) return;
-        var text = string.IsNullOrWhiteSpace(step.Name) ? L.TIn(SpeechService.PhraseLanguage, step.Kind switch
+        var text = string.IsNullOrWhiteSpace(step.Name) ? Phrase(step.Kind switch
         {
             StepKind.Prepare => "SAY_PREPARE",
             StepKind.Rest => "SAY_REST",
@@ -54,7 +56,7 @@ public static class Cues
         }) : step.Name;
         // A break names the exercise that follows it.
         if (step.Kind != StepKind.Work && next is { Kind: StepKind.Work } && !string.IsNullOrWhiteSpace(next.Name))
-            text += ". " + string.Format(L.TIn(SpeechService.PhraseLanguage, "SAY_NEXT_FMT"), next.Name);
+            text += ". " + string.Format(Phrase("SAY_NEXT_FMT"), next.Name);
         SpeechService.Speak(text);
     }
 
@@ -64,18 +66,16 @@ public static class Cues
         if (AppSettings.VoiceOn) SpeechService.Speak(n.ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 
-    public static void Halfway()
-    {
-        if (!AppSettings.HalfwayOn) return;
-        SoundService.Play(File(ActivePack, "half"));
-        if (AppSettings.VoiceOn) Say("SAY_HALFWAY");
-    }
+    public static void Halfway() => Signal(AppSettings.HalfwayOn, "half", "SAY_HALFWAY");
 
-    public static void EndWarning()
+    public static void EndWarning() => Signal(AppSettings.EndWarnOn, "warn", "SAY_TEN_LEFT");
+
+    // A signal with a setting of its own: its sound and, with the voice coach on, its phrase.
+    static void Signal(bool on, string sound, string phrase)
     {
-        if (!AppSettings.EndWarnOn) return;
-        SoundService.Play(File(ActivePack, "warn"));
-        if (AppSettings.VoiceOn) Say("SAY_TEN_LEFT");
+        if (!on) return;
+        SoundService.Play(File(ActivePack, sound));
+        if (AppSettings.VoiceOn) Say(phrase);
     }
 
     public static void Finished()
