@@ -70,7 +70,9 @@ public sealed class AppHost
         if (parts.Length == 0) return "";
         if (parts[0] == "wait")
         {
-            Thread.Sleep(TimeSpan.FromSeconds(double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture)));
+            if (parts.Length < 2 || !double.TryParse(parts[1], System.Globalization.CultureInfo.InvariantCulture, out var seconds) || seconds < 0)
+                return "wait needs a number of seconds";
+            Thread.Sleep(TimeSpan.FromSeconds(seconds));
             return "";
         }
         var output = "";
