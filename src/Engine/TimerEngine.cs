@@ -122,11 +122,13 @@ public sealed class TimerEngine
     public void Start()
     {
         if (_steps.Count == 0) return;
-        // Starting a finished timer plays it again from the first step with the totals cleared.
+        // Starting a finished timer plays it again from the first step with the totals cleared, and
+        // announces that step as a first start does.
         if (IsFinished)
         {
             _workDone = 0; _totalDone = 0;
             IsFinished = false;
+            HasStarted = false;
             EnterStep(0, announce: false);
         }
         if (IsRunning) return;

@@ -402,9 +402,9 @@ public sealed class ValueStepper : ContentView
     {
         // Outside values are clamped, so Value always stays within [_min, _max].
         _value = Math.Clamp(v, _min, _max);
-        // SetValue never raises ValueChanged, so a model push does not echo back. While the field
-        // has focus the text is left alone and catches up on the next Commit.
-        if (!_entry.IsFocused) SetText(Format(_value));
+        // SetValue never raises ValueChanged, so a model push does not echo back. The text follows
+        // even while the field has focus, so the next Commit does not parse the old text back.
+        SetText(Format(_value));
     }
 
     private string Format(int v) => _kind == Kind.Count

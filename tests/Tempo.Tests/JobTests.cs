@@ -95,11 +95,12 @@ public class JobTests
     public void TemplatesStartOrBecomeOwnWorkouts()
     {
         var o = HostRun.Run("click Nav_Workouts", "click Tpl_Start_boxing3", "show", "click Tm_Reset", "click Nav_Workouts",
-            "click Tpl_Custom_circuit", "click Ed_Save", "show");
+            "click Tpl_Custom_circuit", "click Ed_Save", "show", "click Tpl_Custom_circuit", "click Ed_Save", "show");
         Assert.Equal(("Pause", "GET READY"), (V(o, "Tm_StartPause"), V(o, "Tm_Phase")));
         Assert.StartsWith("Boxing, 3 rounds", V(o, "Tm_Workout"));
-        Assert.Equal("Edit Bodyweight circuit", V(o, "Wk_Edit_0"));
-        Assert.Equal("Workout saved", V(o, "Toast"));
+        Assert.Equal("Edit Bodyweight circuit", V(o, "Wk_Edit_0", 0));
+        // each customized copy is a workout of its own
+        Assert.Equal(("Workout saved", "2 of 3"), (V(o, "Toast"), V(o, "Wk_Count")));
     }
 
     [Fact]
@@ -112,8 +113,9 @@ public class JobTests
         Assert.Equal("Give the workout a name", V(o, "Ed_Error"));
         Assert.Equal(("Edit Legs II", "Workout updated", "1 of 3"), (V(o, "Wk_Edit_0", 0), V(o, "Toast", 0), V(o, "Wk_Count", 1)));
         Assert.Equal(("Edit workout", "Legs II"), (V(o, "Ed_Title"), V(o, "Ed_Name")));
-        o = HostRun.RunIn(data, "click Nav_Workouts", "click Tpl_Custom_tabata", "click Ed_Save", "click Tpl_Custom_emom10",
+        o = HostRun.RunIn(data, "show", "click Nav_Workouts", "click Tpl_Custom_tabata", "click Ed_Save", "click Tpl_Custom_emom10",
             "click Ed_Save", "click Tpl_Custom_stretch", "click Ed_Save", "show", "click Pro_StartUnsaved", "show");
+        Assert.StartsWith("Legs II", V(o, "Tm_Workout", 0));
         Assert.Equal("The free version keeps 3 workouts.", V(o, "Pro_Reason"));
         Assert.Equal(("Pause", "Stretching · 6:40"), (V(o, "Tm_StartPause"), V(o, "Tm_Workout")));
         o = HostRun.RunIn(data, "click Nav_Workouts", "click Wk_Delete_0", "show", "click Cf_Yes", "show");
@@ -128,7 +130,7 @@ public class JobTests
             "click Pro_Close", "click Wk_Import", "show");
         Assert.Equal(new[] { "Favourites come with Pro.", "Importing workouts comes with Pro." }, HostRun.Values(o, "Pro_Reason"));
         var data = HostRun.ProData();
-        o = HostRun.RunIn(data, "click Nav_Workouts", "click Tpl_Custom_tabata", "click Ed_Save", "click Wk_Fav_0",
+        o = HostRun.RunIn(data, "show", "click Nav_Workouts", "click Tpl_Custom_tabata", "click Ed_Save", "click Wk_Fav_0",
             "click Wk_Export_0", "show", "click Wk_Import", "show");
         Assert.Equal("Unpin Tabata", V(o, "Wk_Fav_0"));
         Assert.Equal("Import failed", V(o, "Toast"));
