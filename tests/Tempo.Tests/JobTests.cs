@@ -130,7 +130,7 @@ public class JobTests
             "click Pro_Close", "click Wk_Import", "show");
         Assert.Equal(new[] { "Favourites come with Pro.", "Importing workouts comes with Pro." }, HostRun.Values(o, "Pro_Reason"));
         var data = HostRun.ProData();
-        o = HostRun.RunIn(data, "show", "click Nav_Workouts", "click Tpl_Custom_tabata", "click Ed_Save", "click Wk_Fav_0",
+        o = HostRun.RunIn(data, "click Nav_Workouts", "click Tpl_Custom_tabata", "click Ed_Save", "click Wk_Fav_0",
             "click Wk_Export_0", "show", "click Wk_Import", "show");
         Assert.Equal("Unpin Tabata", V(o, "Wk_Fav_0"));
         Assert.Equal("Import failed", V(o, "Toast"));
