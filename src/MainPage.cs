@@ -71,7 +71,7 @@ public partial class MainPage : ContentPage, IHost
         {
             WidthRequest = 34, HeightRequest = 34, StrokeThickness = 0,
             StrokeShape = new RoundRectangle { CornerRadius = 11 },
-            Content = Ui.Glyph("\uE916", 16, Theme.OnAccent),
+            Content = Ui.Glyph(Glyphs.Stopwatch, 16, Theme.OnAccent),
             VerticalOptions = LayoutOptions.Center,
         };
         // A dynamic resource, so an accent change recolours the icon without rebuilding the rail.
@@ -91,11 +91,11 @@ public partial class MainPage : ContentPage, IHost
         _brand.Add(_brandText);
 
         var nav = new VerticalStackLayout { Spacing = 4, Padding = new Thickness(10, 0) };
-        AddNav(nav, Section.Timer, "Nav_Timer", "\uE916", L.T("NAV_TIMER"));
-        AddNav(nav, Section.Workouts, "Nav_Workouts", "\uE8F1", L.T("NAV_WORKOUTS"));
-        AddNav(nav, Section.History, "Nav_History", "\uE81C", L.T("NAV_HISTORY"));
-        AddNav(nav, Section.Settings, "Nav_Settings", "\uE713", L.T("NAV_SETTINGS"));
-        _navPro = new RailItem("Nav_Pro", "\uE734", ProLabel(),
+        AddNav(nav, Section.Timer, "Nav_Timer", Glyphs.Stopwatch, L.T("NAV_TIMER"));
+        AddNav(nav, Section.Workouts, "Nav_Workouts", Glyphs.Library, L.T("NAV_WORKOUTS"));
+        AddNav(nav, Section.History, "Nav_History", Glyphs.History, L.T("NAV_HISTORY"));
+        AddNav(nav, Section.Settings, "Nav_Settings", Glyphs.Settings, L.T("NAV_SETTINGS"));
+        _navPro = new RailItem("Nav_Pro", Glyphs.Star, ProLabel(),
             () => ShowPro(new ProRequest("")));
         // Pro is an upsell pinned below the pages, not one of them.
         var upsell = new VerticalStackLayout

@@ -33,7 +33,7 @@ public sealed class DoneView : OverlayBase
             BackgroundColor = Theme.Success,
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 28 },
             HorizontalOptions = LayoutOptions.Center,
-            Content = Ui.Glyph("\uE8FB", 24, Theme.OnAccent),
+            Content = Ui.Glyph(Glyphs.Check, 24, Theme.OnAccent),
         };
 
         var title = Ui.Text(L.T("WORKOUT_COMPLETE"), 26, Theme.Text, FontAttributes.Bold);
@@ -62,7 +62,7 @@ public sealed class DoneView : OverlayBase
         // Hidden until Open, which shows it only when auto-repeat is on.
         _note.IsVisible = false;
 
-        _again = Ui.Primary("Tm_DoneAgain", L.T("AGAIN"), "\uE72C", 44);
+        _again = Ui.Primary("Tm_DoneAgain", L.T("AGAIN"), Glyphs.Refresh, 44);
         _again.Clicked += (_, _) =>
         {
             // The overlay closes before the session restarts, so the new run starts with no dialog

@@ -76,9 +76,9 @@ public sealed class EditorView : ContentView
 
         _items = new VerticalStackLayout { Spacing = 8 };
 
-        _addWork = Ui.Secondary("Ed_AddWork", L.T("ADD_EXERCISE"), "\uE710", 40);
+        _addWork = Ui.Secondary("Ed_AddWork", L.T("ADD_EXERCISE"), Glyphs.Add, 40);
         _addWork.Clicked += (_, _) => AddItem(Tempo.Engine.StepKind.Work);
-        var addRest = Ui.Secondary("Ed_AddRest", L.T("ADD_REST"), "\uE710", 40);
+        var addRest = Ui.Secondary("Ed_AddRest", L.T("ADD_REST"), Glyphs.Add, 40);
         addRest.Clicked += (_, _) => AddItem(Tempo.Engine.StepKind.Rest);
         var addRow = new FlexLayout { Wrap = FlexWrap.Wrap };
         _addWork.Margin = new Thickness(0, 0, 10, 8);
@@ -114,9 +114,9 @@ public sealed class EditorView : ContentView
 
         var cancel = Ui.Subtle("Ed_Cancel", L.T("CANCEL"), null, 40);
         cancel.Clicked += (_, _) => Close();
-        _save = Ui.Secondary("Ed_Save", L.T("SAVE"), "\uE74E", 40);
+        _save = Ui.Secondary("Ed_Save", L.T("SAVE"), Glyphs.Save, 40);
         _save.Clicked += (_, _) => Save(false);
-        var start = Ui.Primary("Ed_Start", L.T("SAVE_AND_START"), "\uE768", 40);
+        var start = Ui.Primary("Ed_Start", L.T("SAVE_AND_START"), Glyphs.Play, 40);
         start.Clicked += (_, _) => Save(true);
 
         var actions = new FlexLayout { Wrap = FlexWrap.Wrap, JustifyContent = FlexJustify.SpaceBetween, AlignItems = FlexAlignItems.Start };
@@ -471,13 +471,13 @@ public sealed class EditorView : ContentView
             UpdateTotal();
         };
 
-        var up = Ui.Icon($"Ed_Item{i}_Up", "\uE70E", L.T("MOVE_UP"), 34, 12);
+        var up = Ui.Icon($"Ed_Item{i}_Up", Glyphs.Up, L.T("MOVE_UP"), 34, 12);
         up.Clicked += (_, _) => Move(i, -1);
-        var down = Ui.Icon($"Ed_Item{i}_Down", "\uE70D", L.T("MOVE_DOWN"), 34, 12);
+        var down = Ui.Icon($"Ed_Item{i}_Down", Glyphs.Down, L.T("MOVE_DOWN"), 34, 12);
         down.Clicked += (_, _) => Move(i, 1);
-        var dup = Ui.Icon($"Ed_Item{i}_Dup", "\uE8C8", L.T("DUPLICATE"), 34, 12);
+        var dup = Ui.Icon($"Ed_Item{i}_Dup", Glyphs.Copy, L.T("DUPLICATE"), 34, 12);
         dup.Clicked += (_, _) => Duplicate(i);
-        var del = Ui.Icon($"Ed_Item{i}_Del", "\uE74D", L.T("DELETE"), 34, 12);
+        var del = Ui.Icon($"Ed_Item{i}_Del", Glyphs.Delete, L.T("DELETE"), 34, 12);
         del.Clicked += (_, _) => DeleteItem(i);
 
         var row = new FlexLayout { Wrap = FlexWrap.Wrap, Direction = FlexDirection.Row, AlignItems = FlexAlignItems.Start };

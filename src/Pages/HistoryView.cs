@@ -33,7 +33,7 @@ public sealed class HistoryView : ContentView
 
         var title = Ui.PageTitle(L.T("NAV_HISTORY"));
         title.VerticalOptions = LayoutOptions.Center;
-        var export = Ui.Secondary("Hi_Export", L.T("EXPORT_CSV"), "\uE898", 40);
+        var export = Ui.Secondary("Hi_Export", L.T("EXPORT_CSV"), Glyphs.Upload, 40);
         export.Clicked += async (_, _) => await ExportAsync();
         var head = new FlexLayout { Wrap = FlexWrap.Wrap, JustifyContent = FlexJustify.SpaceAround, AlignItems = FlexAlignItems.Center };
         title.Margin = new(0, 0, 16, 8);
@@ -52,10 +52,10 @@ public sealed class HistoryView : ContentView
 
         // ---- KPI tiles -------------------------------------------------------
         var tiles = new FlexLayout { Wrap = FlexWrap.Wrap, AlignItems = FlexAlignItems.Stretch };
-        tiles.Add(Tile("Hi_WeekMinutes", Fmt.Num(Fmt.Minutes(week)), L.T("TILE_WEEK_MINUTES"), "\uE916"));
-        tiles.Add(Tile("Hi_WeekCount", Fmt.Num(weekCount), L.T("TILE_WEEK_COUNT"), "\uE787"));
-        tiles.Add(Tile("Hi_Streak", Fmt.Num(HistoryStore.CurrentStreak()), L.T("TILE_STREAK"), "\uE735"));
-        tiles.Add(Tile("Hi_Total", Fmt.Duration(total), L.T(pro ? "TILE_TOTAL_ALL" : "TILE_TOTAL_7"), "\uE81C"));
+        tiles.Add(Tile("Hi_WeekMinutes", Fmt.Num(Fmt.Minutes(week)), L.T("TILE_WEEK_MINUTES"), Glyphs.Stopwatch));
+        tiles.Add(Tile("Hi_WeekCount", Fmt.Num(weekCount), L.T("TILE_WEEK_COUNT"), Glyphs.Calendar));
+        tiles.Add(Tile("Hi_Streak", Fmt.Num(HistoryStore.CurrentStreak()), L.T("TILE_STREAK"), Glyphs.StarFill));
+        tiles.Add(Tile("Hi_Total", Fmt.Duration(total), L.T(pro ? "TILE_TOTAL_ALL" : "TILE_TOTAL_7"), Glyphs.History));
         tiles.SizeChanged += (_, _) => SizeTiles(tiles);
         _stack.Add(tiles);
 
@@ -251,7 +251,7 @@ public sealed class HistoryView : ContentView
         miniChart.Opacity = .55;
         miniChart.Children.Add(Bars(dummy, 70, _ => "", dim: true));
         stack.Add(miniChart);
-        var btn = Ui.Primary("Hi_Unlock", L.T("UNLOCK_WITH_PRO"), "\uE734", 40);
+        var btn = Ui.Primary("Hi_Unlock", L.T("UNLOCK_WITH_PRO"), Glyphs.Star, 40);
         btn.HorizontalOptions = LayoutOptions.Start;
         btn.Clicked += (_, _) => _host.ShowPro(new ProRequest("REASON_HISTORY"));
         stack.Add(btn);
@@ -284,7 +284,7 @@ public sealed class HistoryView : ContentView
         }
         if (items.Count > n)
         {
-            var more = Ui.Subtle("Hi_More", L.T("SHOW_MORE"), "\uE70D", 36);
+            var more = Ui.Subtle("Hi_More", L.T("SHOW_MORE"), Glyphs.Down, 36);
             more.HorizontalOptions = LayoutOptions.Start;
             // Paging rebuilds the whole view with a larger cap, so the list and every card above
             // it are recreated. _shown is never reset here, so the cap persists across later
@@ -299,7 +299,7 @@ public sealed class HistoryView : ContentView
             var hidden = HistoryStore.Count - items.Count;
             if (hidden > 0)
             {
-                var rest = Ui.Subtle("Hi_OlderLocked", L.P("OLDER_LOCKED", hidden), "\uE734", 36);
+                var rest = Ui.Subtle("Hi_OlderLocked", L.P("OLDER_LOCKED", hidden), Glyphs.Star, 36);
                 rest.HorizontalOptions = LayoutOptions.Start;
                 rest.Clicked += (_, _) => _host.ShowPro(new ProRequest("REASON_HISTORY"));
                 card.Add(rest);
@@ -331,7 +331,7 @@ public sealed class HistoryView : ContentView
         };
         var dot = new BoxView { WidthRequest = 8, HeightRequest = 8, CornerRadius = 4, VerticalOptions = LayoutOptions.Center, Color = e.Completed ? Theme.Success : Theme.TextFaint };
         // A11y: the default automation id is non-unique. Tests + screen readers both need per-row labels.
-        var del = Ui.Icon($"Hi_Delete_{i}", "\uE74D", L.T("DELETE_ENTRY"), 34, 12, false);
+        var del = Ui.Icon($"Hi_Delete_{i}", Glyphs.Delete, L.T("DELETE_ENTRY"), 34, 12, false);
         SemanticProperties.SetDescription(del, L.F("DELETE_ENTRY_FMT", Fmt.When(e.Start), e.Name));
         del.TextColor = Theme.TextDim;
         del.Clicked += (_, _) => _host.Confirm(L.T("CONFIRM_DELETE_ENTRY"), L.T("DELETE"), () =>

@@ -84,7 +84,7 @@ public sealed class SettingsView : ContentView
             host.Margin = new Thickness(0, 6, 10, 6);
             packs.Add(host);
         }
-        var preview = Ui.Subtle("St_Preview", L.T("PREVIEW"), "\uE768", 36);
+        var preview = Ui.Subtle("St_Preview", L.T("PREVIEW"), Glyphs.Play, 36);
         preview.Margin = new Thickness(0, 6, 10, 6);
         preview.Clicked += (_, _) => Cues.Preview(Cues.ActivePack);
         packs.Add(preview);
@@ -139,7 +139,7 @@ public sealed class SettingsView : ContentView
         var (endRow, end) = Ui.SwitchRow("St_EndWarn", L.T("ENDWARN"), L.T("ENDWARN_HINT"), AppSettings.EndWarnOn);
         end.Toggled += (_, e) => AppSettings.EndWarnOn = e.Value;
 
-        return Section("\uE767", L.T("SOUND"), Ui.Caption(L.T("SOUND_PACK")), packs, volRow, Ui.Divider(), muteRow, beepsRow, halfwayRow, endRow);
+        return Section(Glyphs.Volume, L.T("SOUND"), Ui.Caption(L.T("SOUND_PACK")), packs, volRow, Ui.Divider(), muteRow, beepsRow, halfwayRow, endRow);
     }
 
     private void PickPack(string pack)
@@ -163,10 +163,10 @@ public sealed class SettingsView : ContentView
     {
         var (voiceRow, voice) = Ui.SwitchRow("St_Voice", L.T("VOICE_COACH"), L.T("VOICE_COACH_HINT"), AppSettings.VoiceOn);
         voice.Toggled += (_, e) => AppSettings.VoiceOn = e.Value;
-        var test = Ui.Secondary("St_VoiceTest", L.T("TEST_VOICE"), "\uE768", 40);
+        var test = Ui.Secondary("St_VoiceTest", L.T("TEST_VOICE"), Glyphs.Play, 40);
         test.HorizontalOptions = LayoutOptions.Start;
         test.Clicked += async (_, _) => await TestVoiceAsync();
-        return Section("\uE720", L.T("VOICE"), voiceRow, test, Ui.Caption(L.T("VOICE_INFO")));
+        return Section(Glyphs.Microphone, L.T("VOICE"), voiceRow, test, Ui.Caption(L.T("VOICE_INFO")));
     }
 
     private async Task TestVoiceAsync()
@@ -204,8 +204,8 @@ public sealed class SettingsView : ContentView
                 BackgroundColor = Theme.Accents[i].Work,
                 BorderColor = selected ? Theme.Text : Colors.Transparent,
                 BorderWidth = selected ? 3 : 0,
-                Text = selected ? "\uE8FB" : "",
-                FontFamily = "Segoe MDL2 Assets", FontSize = 14,
+                Text = selected ? Glyphs.Check : "",
+                FontFamily = Ui.IconFont, FontSize = 14,
                 TextColor = Theme.OnAccent,
             };
             Ui.Describe(sw, L.T(Theme.AccentNameKeys[i]));
@@ -218,7 +218,7 @@ public sealed class SettingsView : ContentView
             swatches.Add(host);
         }
 
-        return Section("\uE790", L.T("DISPLAY"), tintRow, wakeRow, Ui.Divider(), Ui.Caption(L.T("ACCENT_COLOR")), swatches);
+        return Section(Glyphs.Palette, L.T("DISPLAY"), tintRow, wakeRow, Ui.Divider(), Ui.Caption(L.T("ACCENT_COLOR")), swatches);
     }
 
     private void PickAccent(int n)
@@ -240,7 +240,7 @@ public sealed class SettingsView : ContentView
         skipSwitch.Toggled += (_, e) => { AppSettings.SkipLastRest = e.Value; Session.Rebuild(); _host.TotalsChanged(); };
         var (repRow, rep) = Ui.SwitchRow("St_AutoRepeat", L.T("AUTO_REPEAT"), L.T("AUTO_REPEAT_HINT"), AppSettings.AutoRepeat);
         rep.Toggled += (_, e) => AppSettings.AutoRepeat = e.Value;
-        return Section("\uE916", L.T("TIMER"), skipRow, repRow);
+        return Section(Glyphs.Stopwatch, L.T("TIMER"), skipRow, repRow);
     }
 
     // -------- Γλώσσα --------
@@ -278,7 +278,7 @@ public sealed class SettingsView : ContentView
             if (code == AppSettings.UiLanguage) return;
             _languageChanged(code);
         };
-        return Section("\uE774", L.T("LANGUAGE"), picker, Ui.Caption(L.T("LANGUAGE_HINT")));
+        return Section(Glyphs.Globe, L.T("LANGUAGE"), picker, Ui.Caption(L.T("LANGUAGE_HINT")));
     }
 
     // -------- Αναβάθμιση --------
@@ -291,11 +291,11 @@ public sealed class SettingsView : ContentView
         var row = Wrap();
         if (!pro)
         {
-            var buy = Ui.Primary("St_Subscribe", L.T("PRO_BUY_WEB"), "\uE734", 40);
+            var buy = Ui.Primary("St_Subscribe", L.T("PRO_BUY_WEB"), Glyphs.Star, 40);
             buy.Margin = new Thickness(0, 4, 10, 4);
             buy.Clicked += (_, _) => _host.ShowPro(new ProRequest(""));
             row.Add(buy);
-            var view = Ui.Subtle("St_ProDetails", L.T("WHATS_IN_PRO"), "\uE946", 36);
+            var view = Ui.Subtle("St_ProDetails", L.T("WHATS_IN_PRO"), Glyphs.Info, 36);
             view.Margin = new Thickness(0, 4, 10, 4);
             view.Clicked += (_, _) => _host.ShowPro(new ProRequest(""));
             row.Add(view);
@@ -306,7 +306,7 @@ public sealed class SettingsView : ContentView
         _price.IsVisible = !pro;
         UpdatePrice();
 
-        return Section("\uE735", L.T("PRO_SECTION"), title, body, _price, row);
+        return Section(Glyphs.StarFill, L.T("PRO_SECTION"), title, body, _price, row);
     }
 
     public void Sync()
@@ -335,7 +335,7 @@ public sealed class SettingsView : ContentView
         catch { version = ""; }
         var info = Ui.Text(L.F("VERSION_FMT", version), 15);
         info.AutomationId = "St_Version";
-        var rate = Ui.Secondary("St_Rate", L.T("RATE_APP"), "\uE734", 40);
+        var rate = Ui.Secondary("St_Rate", L.T("RATE_APP"), Glyphs.Star, 40);
         rate.HorizontalOptions = LayoutOptions.Start;
         rate.IsVisible = false;
         rate.Clicked += async (_, _) => { try { await Launcher.Default.OpenAsync(new Uri(ReviewUri)); } catch { } };
@@ -365,7 +365,7 @@ public sealed class SettingsView : ContentView
             keys.Add(line);
         }
 
-        return Section("\uE946", L.T("ABOUT"), info, rate, privacy, Ui.Divider(), keys);
+        return Section(Glyphs.Info, L.T("ABOUT"), info, rate, privacy, Ui.Divider(), keys);
     }
 
     private void OnSizeChanged(object? sender, EventArgs e)

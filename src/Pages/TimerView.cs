@@ -59,7 +59,7 @@ public sealed class TimerView : ContentView
             FontSize = 18, FontAttributes = FontAttributes.Bold,
             HeightRequest = 44, Padding = new Thickness(10, 0),
             BorderWidth = 0, CornerRadius = 12, HorizontalOptions = LayoutOptions.Start,
-            ImageSource = Ui.Image("\uE8F1", Theme.TextDim, 16),
+            ImageSource = Ui.Image(Glyphs.Library, Theme.TextDim, 16),
             ContentLayout = new Button.ButtonContentLayout(Button.ButtonContentLayout.ImagePosition.Left, 10),
             LineBreakMode = LineBreakMode.TailTruncation
         };
@@ -67,8 +67,8 @@ public sealed class TimerView : ContentView
         ToolTipProperties.SetText(_workout, L.T("CHOOSE_WORKOUT"));
         _workout.Clicked += (_, _) => _host.Navigate(Section.Workouts);
 
-        _mute = Ui.Icon("Tm_Mute", "\uE767", L.T("MUTE"), 40);
-        _full = Ui.Icon("Tm_Full", "\uE740", L.T("FULL_SCREEN"), 40);
+        _mute = Ui.Icon("Tm_Mute", Glyphs.Volume, L.T("MUTE"), 40);
+        _full = Ui.Icon("Tm_Full", Glyphs.FullScreen, L.T("FULL_SCREEN"), 40);
         _mute.Clicked += (_, _) => ToggleMute();
         _full.Clicked += (_, _) => _host.ToggleFullScreen();
 
@@ -139,7 +139,7 @@ public sealed class TimerView : ContentView
 
         // Steuerung: runde Knöpfe, Start/Pause dazwischen groß und im Akzent —
         // immer von links nach rechts, auch in RTL-Sprachen.
-        var prev = Ui.Icon("Tm_Prev", "\uE892", L.T("PREVIOUS_INTERVAL"), 48, 17);
+        var prev = Ui.Icon("Tm_Prev", Glyphs.Previous, L.T("PREVIOUS_INTERVAL"), 48, 17);
         var minus = TextControl("Tm_Minus10", L.T("MINUS10"), L.T("MINUS10_DESC"));
         _startPause = new Button
         {
@@ -152,8 +152,8 @@ public sealed class TimerView : ContentView
         ToolTipProperties.SetText(_startPause, L.T("SHORTCUT_SPACE_HINT"));
         _startPause.Clicked += (_, _) => Session.Toggle();
         var plus = TextControl("Tm_Plus10", L.T("PLUS10"), L.T("PLUS10_DESC"));
-        var nextButton = Ui.Icon("Tm_Next", "\uE893", L.T("NEXT_INTERVAL"), 48, 17);
-        var reset = Ui.Icon("Tm_Reset", "\uE72C", L.T("RESET"), 48, 17);
+        var nextButton = Ui.Icon("Tm_Next", Glyphs.Next, L.T("NEXT_INTERVAL"), 48, 17);
+        var reset = Ui.Icon("Tm_Reset", Glyphs.Refresh, L.T("RESET"), 48, 17);
 
         prev.Clicked += (_, _) => Session.Previous();
         minus.Clicked += (_, _) => Session.AddSeconds(-10);
@@ -215,7 +215,7 @@ public sealed class TimerView : ContentView
     // Refresh baut ihn jedes Mal neu.
     private void BuildMiniButton()
     {
-        var mini = Ui.Icon("Tm_Mini", "\uE718", L.T("MINI_TIMER"), 40);
+        var mini = Ui.Icon("Tm_Mini", Glyphs.Pin, L.T("MINI_TIMER"), 40);
         mini.Clicked += (_, _) => _host.ToggleMini();
         _miniSlot.Content = Ui.WithPro(mini, !ProManager.IsPro);
     }
@@ -240,10 +240,10 @@ public sealed class TimerView : ContentView
     public void UpdateHeaderTools()
     {
         bool m = SoundService.Muted;
-        _mute.Text = m ? "\uE74F" : "\uE767";
+        _mute.Text = m ? Glyphs.Mute : Glyphs.Volume;
         Ui.Describe(_mute, L.T(m ? "UNMUTE" : "MUTE"));
         bool full = _host.IsFullScreen;
-        _full.Text = full ? "\uE73F" : "\uE740";
+        _full.Text = full ? Glyphs.BackToWindow : Glyphs.FullScreen;
         Ui.Describe(_full, L.T(full ? "EXIT_FULL_SCREEN" : "FULL_SCREEN"));
     }
 
@@ -343,7 +343,7 @@ public sealed class TimerView : ContentView
             FontSize = 17, FontAttributes = FontAttributes.Bold,
             TextColor = Theme.Text, VerticalTextAlignment = TextAlignment.Center
         };
-        var save = Ui.Secondary("Q_Save", L.T("SAVE_AS_WORKOUT"), "\uE74E", 40);
+        var save = Ui.Secondary("Q_Save", L.T("SAVE_AS_WORKOUT"), Glyphs.Save, 40);
         save.Clicked += (_, _) => SaveQuickAsWorkout();
 
         var footer = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 12 };
@@ -442,10 +442,10 @@ public sealed class TimerView : ContentView
         }
 
         var actions = new FlexLayout { Wrap = FlexWrap.Wrap, Margin = new Thickness(0, 8, 0, 0) };
-        var edit = Ui.Secondary("Tm_EditLoaded", L.T(Session.IsOwn ? "EDIT_WORKOUT" : "CUSTOMIZE"), "\uE70F", 40);
+        var edit = Ui.Secondary("Tm_EditLoaded", L.T(Session.IsOwn ? "EDIT_WORKOUT" : "CUSTOMIZE"), Glyphs.Edit, 40);
         edit.Margin = new Thickness(0, 0, 10, 10);
         edit.Clicked += (_, _) => EditLoaded();
-        var useQuick = Ui.Subtle("Tm_UseQuick", L.T("USE_QUICK_TIMER"), "\uE916", 40);
+        var useQuick = Ui.Subtle("Tm_UseQuick", L.T("USE_QUICK_TIMER"), Glyphs.Stopwatch, 40);
         useQuick.Margin = new Thickness(0, 0, 10, 10);
         useQuick.Clicked += (_, _) => Session.LoadQuick();
         actions.Add(edit);
@@ -525,7 +525,7 @@ public sealed class TimerView : ContentView
         {
             _buttonState = state;
             _startPause.Text = L.T(state == "pause" ? "PAUSE" : state == "resume" ? "RESUME" : "START");
-            _startPause.ImageSource = Ui.Image(state == "pause" ? "\uE769" : "\uE768", Theme.OnAccent, 18);
+            _startPause.ImageSource = Ui.Image(state == "pause" ? Glyphs.Pause : Glyphs.Play, Theme.OnAccent, 18);
         }
 
         // The side card exists exactly while the engine has not started. When the start state and
@@ -550,7 +550,7 @@ public sealed class TimerView : ContentView
         _next.TextColor = fg ?? Theme.TextDim;
         _total.TextColor = fg ?? Theme.TextFaint;
         _workout.TextColor = fg ?? Theme.Text;
-        _workout.ImageSource = Ui.Image("\uE8F1", fg ?? Theme.TextDim, 16);
+        _workout.ImageSource = Ui.Image(Glyphs.Library, fg ?? Theme.TextDim, 16);
         if (fg != null)
         {
             _progress.ProgressColor = fg;

@@ -331,7 +331,7 @@ public sealed class ValueStepper : ContentView
         _value = Math.Clamp(value, min, max);
 
         _minus = Ui.Icon($"{prefix}_Minus", MinusGlyph, L.F("DECREASE_FMT", caption), size: 34, glyphSize: 13);
-        _plus  = Ui.Icon($"{prefix}_Plus",  "\uE710", L.F("INCREASE_FMT", caption), size: 34, glyphSize: 13);
+        _plus  = Ui.Icon($"{prefix}_Plus",  Glyphs.Add, L.F("INCREASE_FMT", caption), size: 34, glyphSize: 13);
         _entry = new Entry
         {
             AutomationId = $"{prefix}_Value",

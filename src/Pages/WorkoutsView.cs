@@ -28,7 +28,7 @@ public sealed class WorkoutsView : ContentView
 
         var title = Ui.PageTitle(L.T("NAV_WORKOUTS"));
         title.VerticalOptions = LayoutOptions.Center;
-        var newBtn = Ui.Primary("Wk_New", L.T("NEW_WORKOUT"), "\uE710");
+        var newBtn = Ui.Primary("Wk_New", L.T("NEW_WORKOUT"), Glyphs.Add);
         newBtn.Clicked += (_, _) => NewWorkout();
         var actions = new HorizontalStackLayout { Spacing = 10, VerticalOptions = LayoutOptions.Center };
         actions.Add(_importSlot);
@@ -74,7 +74,7 @@ public sealed class WorkoutsView : ContentView
     public void Refresh()
     {
         var pro = ProManager.IsPro;
-        var import = Ui.Secondary("Wk_Import", L.T("IMPORT"), "\uE896");
+        var import = Ui.Secondary("Wk_Import", L.T("IMPORT"), Glyphs.Download);
         import.Clicked += async (_, _) => await ImportAsync();
         _importSlot.Content = Ui.WithPro(import, !pro);
 
@@ -110,7 +110,7 @@ public sealed class WorkoutsView : ContentView
         // saving or importing.
         if (!pro && list.Count >= 3)
         {
-            var unlock = Ui.Subtle("Wk_Unlock", L.T("UNLIMITED_WITH_PRO"), "\uE734");
+            var unlock = Ui.Subtle("Wk_Unlock", L.T("UNLIMITED_WITH_PRO"), Glyphs.Star);
             unlock.HorizontalOptions = LayoutOptions.Start;
             unlock.Clicked += (_, _) => _host.ShowPro(new ProRequest("REASON_LIMIT"));
             _limitNote.Content = unlock;
@@ -152,7 +152,7 @@ public sealed class WorkoutsView : ContentView
         // The star shows only on Pro, so pins made earlier are not shown on Free.
         if (pro && w.Favorite)
         {
-            var star = Ui.Glyph("\uE735", 14);
+            var star = Ui.Glyph(Glyphs.StarFill, 14);
             star.SetDynamicResource(Label.TextColorProperty, "AccentColor");
             head.Add(star, 1, 0);
         }
@@ -170,15 +170,15 @@ public sealed class WorkoutsView : ContentView
 
         // Action buttons fit their text instead of being stretched over the card width. The
         // whole group flows to a second row on a narrow window.
-        var start = Ui.Primary($"Wk_Start_{i}", L.T("START"), "\uE768");
+        var start = Ui.Primary($"Wk_Start_{i}", L.T("START"), Glyphs.Play);
         SemanticProperties.SetDescription(start, L.F("START_FMT", w.Name));
         start.Clicked += (_, _) => { Session.LoadOwn(w, start: true); _host.Navigate(Section.Timer); };
-        var edit = Ui.Icon($"Wk_Edit_{i}", "\uE70F", L.F("EDIT_FMT", w.Name));
+        var edit = Ui.Icon($"Wk_Edit_{i}", Glyphs.Edit, L.F("EDIT_FMT", w.Name));
         // The editor gets a copy with the same id, so the list's own object is not changed while
         // editing and saving replaces it.
         edit.Clicked += (_, _) => _host.OpenEditor(w.Clone(newId: false), false);
         // Pinning is PRO: the pin shows but is locked on Free, with the usual dim treatment.
-        var fav = Ui.Icon($"Wk_Fav_{i}", pro && w.Favorite ? "\uE735" : "\uE734",
+        var fav = Ui.Icon($"Wk_Fav_{i}", pro && w.Favorite ? Glyphs.StarFill : Glyphs.Star,
             L.T(pro && w.Favorite ? "UNPIN_FAVORITE" : "PIN_FAVORITE"));
         SemanticProperties.SetDescription(fav,
             L.F(pro && w.Favorite ? "UNPIN_FAVORITE_FMT" : "PIN_FAVORITE_FMT", w.Name));
@@ -189,14 +189,14 @@ public sealed class WorkoutsView : ContentView
             if (!ProManager.IsPro) { _host.ShowPro(new ProRequest("REASON_FAVORITES")); return; }
             WorkoutLibrary.ToggleFavorite(w.Id);
         };
-        var export = Ui.Icon($"Wk_Export_{i}", "\uE898",
+        var export = Ui.Icon($"Wk_Export_{i}", Glyphs.Upload,
             L.F("EXPORT_FMT", w.Name));
         export.Clicked += async (_, _) =>
         {
             if (!ProManager.IsPro) { _host.ShowPro(new ProRequest("REASON_EXPORT")); return; }
             await ExportAsync(w);
         };
-        var delete = Ui.Icon($"Wk_Delete_{i}", "\uE74D", L.F("DELETE_FMT", w.Name));
+        var delete = Ui.Icon($"Wk_Delete_{i}", Glyphs.Delete, L.F("DELETE_FMT", w.Name));
         delete.Clicked += (_, _) => _host.Confirm(L.F("CONFIRM_DELETE_WORKOUT_FMT", w.Name), L.T("DELETE"), () =>
         {
             WorkoutLibrary.Delete(w.Id);
@@ -253,10 +253,10 @@ public sealed class WorkoutsView : ContentView
             FontSize = 20, TextColor = Theme.Text, FlowDirection = FlowDirection.LeftToRight }, 1, 0);
         foot.Add(meta);
 
-        var start = Ui.Primary("Tpl_Start_" + key, L.T("START"), "\uE768");
+        var start = Ui.Primary("Tpl_Start_" + key, L.T("START"), Glyphs.Play);
         SemanticProperties.SetDescription(start, L.F("START_FMT", w.Name));
         start.Clicked += (_, _) => { Session.LoadTemplate(key, start: true); _host.Navigate(Section.Timer); };
-        var custom = Ui.Secondary("Tpl_Custom_" + key, L.T("CUSTOMIZE"), "\uE70F");
+        var custom = Ui.Secondary("Tpl_Custom_" + key, L.T("CUSTOMIZE"), Glyphs.Edit);
         SemanticProperties.SetDescription(custom, L.F("CUSTOMIZE_FMT", w.Name));
         custom.Clicked += (_, _) =>
         {

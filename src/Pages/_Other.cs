@@ -51,9 +51,9 @@ public sealed class MiniView : ContentView
         _startPause.SetDynamicResource(Button.BackgroundColorProperty, "AccentColor");
         // The button only toggles the session; its label follows on the next Update.
         _startPause.Clicked += (_, _) => Session.Toggle();
-        var nextMini = Ui.Icon("Mini_Next", "\uE893", L.T("NEXT_INTERVAL"), 40, 15, filled: false);
+        var nextMini = Ui.Icon("Mini_Next", Glyphs.Next, L.T("NEXT_INTERVAL"), 40, 15, filled: false);
         nextMini.Clicked += (_, _) => Session.Next();
-        var exitButton = Ui.Icon("Mini_Exit", "\uE73F", L.T("MINI_EXIT"), 40, 15, filled: false);
+        var exitButton = Ui.Icon("Mini_Exit", Glyphs.BackToWindow, L.T("MINI_EXIT"), 40, 15, filled: false);
         exitButton.Clicked += (_, _) => exit();
 
         var header = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, ColumnSpacing = 8 };
@@ -149,7 +149,7 @@ public sealed class MiniView : ContentView
         if (state == _state) return;
         _state = state;
         _startPause.Text = L.T(state == "pause" ? "PAUSE" : state == "resume" ? "RESUME" : "START");
-        _startPause.ImageSource = Ui.Image(state == "pause" ? "\uE769" : "\uE768", Theme.OnAccent, 15);
+        _startPause.ImageSource = Ui.Image(state == "pause" ? Glyphs.Pause : Glyphs.Play, Theme.OnAccent, 15);
     }
 }
 
@@ -236,7 +236,7 @@ public sealed class ProSheet : OverlayBase
         {
             WidthRequest = 52, HeightRequest = 52, StrokeThickness = 0, StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 26 },
             HorizontalOptions = LayoutOptions.Start,
-            Content = Ui.Glyph("\uE735", 22, Theme.OnAccent),
+            Content = Ui.Glyph(Glyphs.StarFill, 22, Theme.OnAccent),
         };
         emblem.SetDynamicResource(BackgroundColorProperty, "AccentColor");
 
@@ -253,7 +253,7 @@ public sealed class ProSheet : OverlayBase
         foreach (var key in feats)
         {
             var row = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) }, ColumnSpacing = 12 };
-            var mark = Ui.Glyph("\uE8FB", 14);
+            var mark = Ui.Glyph(Glyphs.Check, 14);
             mark.SetDynamicResource(Label.TextColorProperty, "AccentColor");
             mark.VerticalOptions = LayoutOptions.Start; mark.Margin = new Thickness(0, 2, 0, 0);
             row.Add(mark, 0);
@@ -267,12 +267,12 @@ public sealed class ProSheet : OverlayBase
         _status.AutomationId = "Pro_Status";
         _status.IsVisible = false;
 
-        _subscribe = Ui.Primary("Pro_Subscribe", L.T("SUBSCRIBE"), "\uE734", 46);
+        _subscribe = Ui.Primary("Pro_Subscribe", L.T("SUBSCRIBE"), Glyphs.Star, 46);
         _subscribe.HorizontalOptions = LayoutOptions.Fill;
         _subscribe.Clicked += async (_, _) => await SubscribeAsync();
-        _restore = Ui.Secondary("Pro_Restore", L.T("RESTORE_PURCHASE"), "\uE72C", 40);
+        _restore = Ui.Secondary("Pro_Restore", L.T("RESTORE_PURCHASE"), Glyphs.Refresh, 40);
         _restore.Clicked += async (_, _) => await RestoreAsync();
-        _startUnsaved = Ui.Secondary("Pro_StartUnsaved", L.T("START_WITHOUT_SAVING"), "\uE768", 40);
+        _startUnsaved = Ui.Secondary("Pro_StartUnsaved", L.T("START_WITHOUT_SAVING"), Glyphs.Play, 40);
         // The action is read before Close, so it is taken from the request this sheet was opened
         // with, then run after the sheet is hidden.
         _startUnsaved.Clicked += (_, _) => { var act = _req.StartUnsaved; Close(); act?.Invoke(); };
@@ -290,7 +290,7 @@ public sealed class ProSheet : OverlayBase
             BackgroundColor = Theme.Surface2, Placeholder = "BPL1-…", HeightRequest = 40,
             IsSpellCheckEnabled = false, IsTextPredictionEnabled = false,
         };
-        _activate = Ui.Secondary("Pro_Activate", L.T("PRO_KEY_ACTIVATE"), "\uE8FB", 40);
+        _activate = Ui.Secondary("Pro_Activate", L.T("PRO_KEY_ACTIVATE"), Glyphs.Check, 40);
         _activate.HorizontalOptions = LayoutOptions.Fill;
         _activate.Clicked += (_, _) =>
         {
