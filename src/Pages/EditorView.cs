@@ -533,7 +533,7 @@ public sealed class EditorView : ContentView
     {
         if (i >= _list.Count) return;
         // The list is capped at 80 intervals; duplicating and adding both refuse past it.
-        if (_list.Count >= 80)
+        if (_list.Count >= WorkoutLibrary.MaxIntervals)
         {
             _host.Toast(L.T("MAX_INTERVALS"));
             return;
@@ -559,7 +559,7 @@ public sealed class EditorView : ContentView
 
     private void AddItem(StepKind kind)
     {
-        if (_list.Count >= 80)
+        if (_list.Count >= WorkoutLibrary.MaxIntervals)
         {
             _host.Toast(L.T("MAX_INTERVALS"));
             return;

@@ -47,7 +47,7 @@ public sealed class HistoryView : ContentView
         var (week, weekCount) = HistoryStore.ThisWeek();
         // A null day count means no window (the whole archive); Free users get totals over the
         // last 7 days.
-        int? days = pro ? null : 7;
+        int? days = pro ? null : HistoryStore.FreeDays;
         var total = HistoryStore.TotalSeconds(days);
 
         // ---- KPI tiles -------------------------------------------------------

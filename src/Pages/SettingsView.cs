@@ -322,7 +322,7 @@ public sealed class SettingsView : ContentView
     {
         // UpdatePrice is public, so it can be called before ProCard has created the label.
         if (_price is null) return;
-        _price.Text = L.F("PRO_WEB_PRICE_FMT", "$9.99");
+        _price.Text = L.F("PRO_WEB_PRICE_FMT", WebLicense.Price);
     }
 
     // -------- Σχετικά --------

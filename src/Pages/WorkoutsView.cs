@@ -81,7 +81,7 @@ public sealed class WorkoutsView : ContentView
         var list = WorkoutLibrary.Displayed();
         _count.Text = pro
             ? L.P("N_WORKOUTS", list.Count)
-            : L.F("COUNT_OF_FMT", Fmt.Num(list.Count), Fmt.Num(3));
+            : L.F("COUNT_OF_FMT", Fmt.Num(list.Count), Fmt.Num(WorkoutLibrary.FreeLimit));
 
         // The lists are rebuilt from scratch on every call, so the cards always match the library,
         // the Pro state and the language.
@@ -108,7 +108,7 @@ public sealed class WorkoutsView : ContentView
         _limitNote.Content = null;
         // On Free the note appears once the library reaches the limit, whether it got there by
         // saving or importing.
-        if (!pro && list.Count >= 3)
+        if (!pro && list.Count >= WorkoutLibrary.FreeLimit)
         {
             var unlock = Ui.Subtle("Wk_Unlock", L.T("UNLIMITED_WITH_PRO"), Glyphs.Star);
             unlock.HorizontalOptions = LayoutOptions.Start;
@@ -307,7 +307,7 @@ public sealed class WorkoutsView : ContentView
         {
             var types = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
             {
-                { DevicePlatform.WinUI, [ ".json" ] },
+                { DevicePlatform.WinUI, [ WorkoutFiles.Extension ] },
                 { DevicePlatform.Android, [ "application/json", "text/plain" ] },
                 { DevicePlatform.iOS, [ "public.json" ] },
                 { DevicePlatform.MacCatalyst, [ "public.json" ] },
@@ -344,20 +344,20 @@ public sealed class WorkoutsView : ContentView
         try
         {
             var json = WorkoutFiles.Serialize([ w ]);
-            var fileName = WorkoutFiles.SafeName(w.Name) + ".tempo";
+            var fileName = WorkoutFiles.SafeName(w.Name) + WorkoutFiles.Suffix;
             var bridge = PlatformBridge.Current;
             // Cancelling the save dialog returns false and shows no toast.
             if (bridge.SupportsWindowModes)
             {
                 // Desktop platforms offer a save dialog.
-                if (await bridge.SaveTextFileAsync(fileName, ".json", L.T("FILE_TYPE_WORKOUT"), json))
+                if (await bridge.SaveTextFileAsync(fileName, WorkoutFiles.Extension, L.T("FILE_TYPE_WORKOUT"), json))
                     _host.Toast(L.T("EXPORTED"));
             }
             else
             {
                 // No save dialog here: drop it beside the other app files and say which
                 // folder that is.
-                var dest = JsonStore.WriteExport(fileName + ".json", json);
+                var dest = JsonStore.WriteExport(fileName + WorkoutFiles.Extension, json);
                 _host.Toast(L.F("EXPORTED_TO_FMT", dest));
             }
         }

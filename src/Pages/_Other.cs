@@ -351,7 +351,7 @@ public sealed class ProSheet : OverlayBase
         _reason.Text = _req.ReasonKey.Length > 0 ? L.T(_req.ReasonKey) : "";
         _reason.IsVisible = !pro && _req.ReasonKey.Length > 0;
         _intro.Text = L.T(pro ? "PRO_ACTIVE_INTRO" : "PRO_INTRO");
-        _price.Text = L.F("PRO_WEB_PRICE_FMT", "$9.99");
+        _price.Text = L.F("PRO_WEB_PRICE_FMT", WebLicense.Price);
         // The key entry, price and purchase button show only to non-Pro users; once Pro, the sheet
         // is an acknowledgement.
         _keyLabel.IsVisible = _keyEntry.IsVisible = _activate.IsVisible = !pro;
