@@ -23,9 +23,7 @@ public partial class App : Application
 
     protected override Window CreateWindow(IActivationState? activationState)
     {
-        Window window;
-        var page = new AppShell();
-        window = new Window(page)
+        var window = new Window(new AppShell())
         {
             Title = WindowTitle(),
             MinimumWidth = 360,

@@ -25,7 +25,7 @@ public sealed class RingDrawable : IDrawable
 		if (s < 8) return;
 
 		// Stroke scales with size and is clamped to 5..30; for example, s = 200 gives 9.6.
-		var stroke = (float)Math.Clamp(s * 0.048f, 5f, 30f);
+		var stroke = Math.Clamp(s * 0.048f, 5f, 30f);
 		var cx = r.Center.X;
 		var cy = r.Center.Y;
 		// Keeps the stroke inside the bounds with 3 units to spare; for s = 200, outer = 100 - 4.8

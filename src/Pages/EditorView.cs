@@ -553,7 +553,7 @@ public sealed class EditorView : ContentView
         SyncRows(Math.Max(0, i - 1));
         UpdateTotal();
         // focus follows the delete to the spot it now sits at
-        var target = i < _rows.Count ? _rows[i].Del : _rows.Count > 0 ? (View)_rows[^1].Del : _addWork;
+        var target = i < _rows.Count ? _rows[i].Del : _rows.Count > 0 ? _rows[^1].Del : _addWork;
         Dispatcher.Dispatch(() => target.Focus());
     }
 

@@ -152,18 +152,17 @@ public sealed class TimerView : ContentView
         ToolTipProperties.SetText(_startPause, L.T("SHORTCUT_SPACE_HINT"));
         _startPause.Clicked += (_, _) => Session.Toggle();
         var plus = TextControl("Tm_Plus10", L.T("PLUS10"), L.T("PLUS10_DESC"));
-        var nextButton = Ui.Icon("Tm_Next", Glyphs.Next, L.T("NEXT_INTERVAL"), 48, 17);
+        _nextButton = Ui.Icon("Tm_Next", Glyphs.Next, L.T("NEXT_INTERVAL"), 48, 17);
         var reset = Ui.Icon("Tm_Reset", Glyphs.Refresh, L.T("RESET"), 48, 17);
 
         prev.Clicked += (_, _) => Session.Previous();
         minus.Clicked += (_, _) => Session.AddSeconds(-10);
         plus.Clicked += (_, _) => Session.AddSeconds(10);
-        _nextButton = nextButton;
-        nextButton.Clicked += (_, _) => Session.Next();
+        _nextButton.Clicked += (_, _) => Session.Next();
         reset.Clicked += (_, _) => Session.Reset();
 
         _smallControls = new HorizontalStackLayout { Spacing = 10, HorizontalOptions = LayoutOptions.Center };
-        foreach (View c in new View[] { prev, minus, _startPause, plus, nextButton, reset })
+        foreach (View c in new View[] { prev, minus, _startPause, plus, _nextButton, reset })
             _smallControls.Add(c);
 
         _controls = new VerticalStackLayout { Spacing = 12, HorizontalOptions = LayoutOptions.Center, FlowDirection = FlowDirection.LeftToRight };

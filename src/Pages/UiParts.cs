@@ -188,7 +188,7 @@ public static class Ui
     /// Raised card surface with a single hairline border (no drop shadow).
     public static Border Card(View content, double padding = 20, Color? background = null, double radius = 16)
     {
-        var card = new Border
+        return new Border
         {
             Content = content,
             Padding = new Thickness(padding),
@@ -197,7 +197,6 @@ public static class Ui
             StrokeThickness = 1,
             StrokeShape = new RoundRectangle { CornerRadius = radius },
         };
-        return card;
     }
 
     // ---------------------------------------------------------------- PRO marking
