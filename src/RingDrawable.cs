@@ -41,12 +41,12 @@ public sealed class RingDrawable : IDrawable
 		canvas.StrokeColor = Track;
 		canvas.DrawCircle(cx, cy, outer);
 
-		var r1 = Math.Clamp(Remaining, 0, 1);
-		if (r1 > 0.0005)
+		var remaining = Math.Clamp(Remaining, 0, 1);
+		if (remaining > 0.0005)
 		{
 			canvas.StrokeColor = Accent;
 			// Values within 0.0005 of full draw a whole circle with no head dot.
-			if (r1 >= 0.9995)
+			if (remaining >= 0.9995)
 			{
 				canvas.DrawCircle(cx, cy, outer);
 			}
@@ -54,17 +54,17 @@ public sealed class RingDrawable : IDrawable
 			{
 				// Remaining arc: runs clockwise from the head back round to
 				// 12 o'clock, so it shrinks as time counts down.
-				var start = 90.0f - (float)((1.0 - r1) * 360.0);
+				var start = 90.0f - (float)((1.0 - remaining) * 360.0);
 				canvas.DrawArc(cx - outer, cy - outer, outer * 2, outer * 2,
 					start, -270.0f, true, false);
 			}
 
 			// Head dot at the leading edge.
-			if (ShowHead && r1 < 0.9995)
+			if (ShowHead && remaining < 0.9995)
 			{
-				// Angle counts counter-clockwise from 3 o'clock; r1 = 0.75 gives 0°, the 3 o'clock
+				// Angle counts counter-clockwise from 3 o'clock; remaining = 0.75 gives 0°, the 3 o'clock
 				// point.
-				double headAngle = (90.0 - (1.0 - r1) * 360.0) * Math.PI / 180.0;
+				double headAngle = (90.0 - (1.0 - remaining) * 360.0) * Math.PI / 180.0;
 				var hx = cx + (float)(outer * Math.Cos(headAngle));
 				// Subtracted because screen y grows downward.
 				var hy = cy - (float)(outer * Math.Sin(headAngle));

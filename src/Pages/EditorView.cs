@@ -309,7 +309,7 @@ public sealed class EditorView : ContentView
         Ui.SetChip(_typeCustom, custom);
 
         _settings.Clear();
-        ValueStepper S(string id, string labelKey, ValueStepper.Kind k, int min, int max, int value, bool off, Action<int> apply)
+        ValueStepper Stepper(string id, string labelKey, ValueStepper.Kind k, int min, int max, int value, bool off, Action<int> apply)
         {
             var s = new ValueStepper(id, L.T(labelKey), k, min, max, value, off, true, true);
             s.ValueChanged += v => { apply(v); UpdateTotal(); };
@@ -317,20 +317,20 @@ public sealed class EditorView : ContentView
             return s;
         }
 
-        S("Ed_Prepare", "LBL_PREPARE", ValueStepper.Kind.Time, 0, 600, _w.Prepare, true, v => _w.Prepare = v);
+        Stepper("Ed_Prepare", "LBL_PREPARE", ValueStepper.Kind.Time, 0, 600, _w.Prepare, true, v => _w.Prepare = v);
         if (!custom)
         {
-            S("Ed_Work", "LBL_WORK", ValueStepper.Kind.Time, 1, 5999, _w.Work, false, v => _w.Work = v);
-            S("Ed_Rest", "LBL_REST", ValueStepper.Kind.Time, 0, 5999, _w.Rest, true, v => _w.Rest = v);
-            S("Ed_Rounds", "LBL_ROUNDS", ValueStepper.Kind.Count, 1, 99, _w.Rounds, false, v => _w.Rounds = v);
+            Stepper("Ed_Work", "LBL_WORK", ValueStepper.Kind.Time, 1, 5999, _w.Work, false, v => _w.Work = v);
+            Stepper("Ed_Rest", "LBL_REST", ValueStepper.Kind.Time, 0, 5999, _w.Rest, true, v => _w.Rest = v);
+            Stepper("Ed_Rounds", "LBL_ROUNDS", ValueStepper.Kind.Count, 1, 99, _w.Rounds, false, v => _w.Rounds = v);
         }
         else
         {
-            S("Ed_Rounds", "LBL_REPEAT_LIST", ValueStepper.Kind.Count, 1, 99, Repeats, false, v => Repeats = v);
+            Stepper("Ed_Rounds", "LBL_REPEAT_LIST", ValueStepper.Kind.Count, 1, 99, Repeats, false, v => Repeats = v);
         }
-        S("Ed_Sets", "LBL_SETS", ValueStepper.Kind.Count, 1, 20, _w.Sets, false, v => _w.Sets = v);
-        S("Ed_SetRest", "LBL_SETREST", ValueStepper.Kind.Time, 0, 3600, _w.SetRest, true, v => _w.SetRest = v);
-        S("Ed_Cool", "LBL_COOLDOWN", ValueStepper.Kind.Time, 0, 3600, _w.Cooldown, true, v => _w.Cooldown = v);
+        Stepper("Ed_Sets", "LBL_SETS", ValueStepper.Kind.Count, 1, 20, _w.Sets, false, v => _w.Sets = v);
+        Stepper("Ed_SetRest", "LBL_SETREST", ValueStepper.Kind.Time, 0, 3600, _w.SetRest, true, v => _w.SetRest = v);
+        Stepper("Ed_Cool", "LBL_COOLDOWN", ValueStepper.Kind.Time, 0, 3600, _w.Cooldown, true, v => _w.Cooldown = v);
 
         _itemsSection.IsVisible = custom;
         if (custom) BuildItems();

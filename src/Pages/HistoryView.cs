@@ -178,10 +178,10 @@ public sealed class HistoryView : ContentView
             // Records and monthly cards sit side by side from 760 wide; below that they stack.
             // With one column, Start alignment stops the cards being stretched to each other's
             // height.
-            int cols2 = flex.Width >= 760 ? 2 : 1;
-            var w = Math.Floor(flex.Width / cols2 - 14);
-            flex.AlignItems = cols2 == 1 ? FlexAlignItems.Start : FlexAlignItems.Stretch;
-            foreach (var c in flex.Children.OfType<View>()) { c.WidthRequest = w; c.Margin = new(0, 0, 7, cols2 == 1 ? 7 : 14); }
+            int cols = flex.Width >= 760 ? 2 : 1;
+            var w = Math.Floor(flex.Width / cols - 14);
+            flex.AlignItems = cols == 1 ? FlexAlignItems.Start : FlexAlignItems.Stretch;
+            foreach (var c in flex.Children.OfType<View>()) { c.WidthRequest = w; c.Margin = new(0, 0, 7, cols == 1 ? 7 : 14); }
         };
 
         var recs = new VerticalStackLayout { Spacing = 12 };
